@@ -49,6 +49,8 @@ namespace TELVEVIO.CCW.PipeServer
         private CommBrowser browser_;
         private ManualResetEvent connectionStatusEvent_;
         private static object disposeSync = new object();
+        private static object sendSync = new object();
+        private static readonly bool isWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
 
         /// <summary>
         /// Create the pipe server and its synchronization events
@@ -283,6 +285,8 @@ namespace TELVEVIO.CCW.PipeServer
             Trace("Enter ProcessPipeLoop");
             
             // Universal loop which processes pipe messages exclusively, reacting to stop or a timeout (connection loss)                          
+            // Unix: the pipe's listener lives only while a server stream of its name is open, so hold one for the loop
+            using (!isWindows ? new NamedPipeServerStream(CCWPipeName, PipeDirection.InOut, -1) : null)
             lock( disposeSync )
             {
                 do
@@ -317,7 +321,8 @@ namespace TELVEVIO.CCW.PipeServer
                     PipeTransaction txn = bf.Deserialize(pipe_) as PipeTransaction;
                     txn.Execute(this);
                     bf.Serialize(pipe_, txn);
-                    pipe_.WaitForPipeDrain();
+                    if (isWindows)  // Unix pipes have no drain; what was written stays readable after close
+                        pipe_.WaitForPipeDrain();
                 }
                 finally
                 {
@@ -336,6 +341,8 @@ namespace TELVEVIO.CCW.PipeServer
         {
             NamedPipeClientStream pipe_ = new NamedPipeClientStream(CCWPipeName);
             
+            // One exchange at a time from this process: a Unix listener queues clients and the ready event may free the wrong one
+            lock (sendSync)
             try
             {
                 // Client will connect
@@ -357,7 +364,8 @@ namespace TELVEVIO.CCW.PipeServer
                 { //Happy Path Execution- As Sserver Has Responded To Connect and Data Is In Pipe
                     BinaryFormatter bf = new BinaryFormatter();
                     bf.Serialize(pipe_, txn);       //Sends pipe transaction to Pipe Thread
-                    pipe_.WaitForPipeDrain();
+                    if (isWindows)
+                        pipe_.WaitForPipeDrain();
                     txn = (PipeTransaction)bf.Deserialize(pipe_);     //Retrieve Resposnse from Pipe Thread
                 }
             }
