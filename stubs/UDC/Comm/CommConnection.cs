@@ -24,8 +24,9 @@ namespace TELVEVIO.UDC.Comm
         {
             statusCallback_ = statusCallback;
             IsCipConnected = true;
-            statusCallback_(new Response<ConnectionStatus> { Data = ConnectionStatus.Established });
-            return Task.FromResult(new Response<ConnectionStatus> { Data = ConnectionStatus.Established });
+            var established = new Response<ConnectionStatus> { Data = ConnectionStatus.Established };
+            statusCallback_(established);
+            return Task.FromResult(established);
         }
 
         public Task DisconnectAsync()

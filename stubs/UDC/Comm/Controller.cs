@@ -22,7 +22,7 @@ namespace TELVEVIO.UDC.Comm
 
         public static Response<byte[]> Answer(byte service, byte[] ioi, byte[] data)
         {
-            if (ioi.Length < 4 || !ioi.Take(4).SequenceEqual(CipMessage.CreateIoi(1, 1, true)))
+            if (!ioi.Take(4).SequenceEqual(CipMessage.CreateIoi(1, 1, true)))
                 return Reply(0x05, null);   // path destination unknown
             int attribute = ioi.Length >= 6 && ioi[4] == 0x30 ? ioi[5] : 0;
             switch (service)
