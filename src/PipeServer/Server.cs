@@ -316,6 +316,7 @@ namespace TELVEVIO.CCW.PipeServer
                 {
                     pipe_.WaitForConnection();
                     BinaryFormatter bf = new BinaryFormatter();
+                    bf.Binder = new PipeTransactionBinder();    // Any local process may write to the pipe: make only a transaction's types
                     ServerReadyEvent.Set();
 
                     PipeTransaction txn = bf.Deserialize(pipe_) as PipeTransaction;
@@ -363,6 +364,7 @@ namespace TELVEVIO.CCW.PipeServer
                 else
                 { //Happy Path Execution- As Sserver Has Responded To Connect and Data Is In Pipe
                     BinaryFormatter bf = new BinaryFormatter();
+                    bf.Binder = new PipeTransactionBinder();    // Any local process may hold the pipe's name: make only a transaction's types
                     bf.Serialize(pipe_, txn);       //Sends pipe transaction to Pipe Thread
                     if (isWindows)
                         pipe_.WaitForPipeDrain();
