@@ -26,6 +26,7 @@ namespace TELVEVIO.CCW.PipeServer
         private DateTime lastSent_ = DateTime.Now;
         private bool bIdle_ = true;
         private long generalStatus_;
+        private object disposeSync_ = new object();
 
         public KeepAlive(Server server)
         {
@@ -82,6 +83,7 @@ namespace TELVEVIO.CCW.PipeServer
         // This method is the entry point for the Thread
         private void TimerCallback(Object state)
         {
+            lock (disposeSync_)     // Dispose waits for a running callback
             if (!bIdle_)     //Make sure a stop was not posted
             {
                 keepAliveLock_.EnterReadLock();
@@ -134,7 +136,9 @@ namespace TELVEVIO.CCW.PipeServer
         private void Dispose(bool disposing)
         {
             if (disposing)
+            lock (disposeSync_)
             {
+                Stop();     // A callback after this finds the timer stopped and touches nothing below
                 keepAliveLock_.Dispose();
                 statusLock_.Dispose();
                 idleLock_.Dispose();
