@@ -1,6 +1,8 @@
 using System;
+using TELVEVIO.CCW.CCWCommsExceptions;
 using TELVEVIO.UDC.Comm;
 using TELVEVIO.UDC.Utilities;
+using TELVEVIO.UDC.Utilities.Message;
 
 namespace TELVEVIO.CCW.PipeBase
 {
@@ -37,7 +39,16 @@ namespace TELVEVIO.CCW.PipeBase
                 AddErrorObject(new CCWNamedPipeErrorObject(4, "No CIP connection"));
                 return;
             }
-            var response = (server.CommDriver as ICipConnectedMessaging).SendMessageAsync(Service, Ioi, RequestData).Result;
+            Response<byte[]> response;
+            try
+            {
+                response = (server.CommDriver as ICipConnectedMessaging).SendMessageAsync(Service, Ioi, RequestData).GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                // A failure of the driver comes back to the client as an error object
+                throw new RSLinxException(ex.HResult, ex, ex.Message);
+            }
             server.UpdateLastSent();
             GeneralStatus = response.Status;
             ResponseData = response.Data;

@@ -92,6 +92,10 @@ namespace TELVEVIO.CCW.PipeServer.Tests
 
             Connect();
             Assert.Equal(0x05, Send(new CIPMessageTransaction(0x01, CipMessage.CreateIoi(2, 1, true), new byte[0])).GeneralStatus);
+
+            // The driver fails on a request with no IOI: an error object, and the server goes on
+            Assert.Single(Send(new CIPMessageTransaction(0x01, null, new byte[0])).ErrorObjects);
+            Assert.True(Send(new IsConnectedTransaction()).IsConnected);
         }
 
         [Fact]
