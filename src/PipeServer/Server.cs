@@ -286,7 +286,7 @@ namespace TELVEVIO.CCW.PipeServer
             
             // Universal loop which processes pipe messages exclusively, reacting to stop or a timeout (connection loss)                          
             // Unix: the pipe's listener lives only while a server stream of its name is open, so hold one for the loop
-            using (!isWindows ? new NamedPipeServerStream(CCWPipeName, PipeDirection.InOut, -1) : null)
+            using (!isWindows ? new NamedPipeServerStream(CCWPipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances) : null)
             lock( disposeSync )
             {
                 do
@@ -308,7 +308,7 @@ namespace TELVEVIO.CCW.PipeServer
             //Pipe options.WriteThrough supplies data to stream AFTER PipeDrain is called in clinet
             //WriteThrough requries PipeOption.Asynch.  We terminate thread if we close pipe
             //before WriteThrough flushes buffer.
-            NamedPipeServerStream pipe_ = new NamedPipeServerStream(CCWPipeName, PipeDirection.InOut, -1, PipeTransmissionMode.Byte, PipeOptions.WriteThrough);
+            NamedPipeServerStream pipe_ = new NamedPipeServerStream(CCWPipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.WriteThrough);
 
             if (pipe_ != null)
             {
